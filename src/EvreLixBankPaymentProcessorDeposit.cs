@@ -8,13 +8,11 @@ using Resto.Front.Api.LorraNo;
 
 using Resto.Front.Api.V5;
 using Resto.Front.Api.V5.Attributes;
-using Resto.Front.Api.V5.Attributes.JetBrains;
 using Resto.Front.Api.V5.Data.Orders;
 using Resto.Front.Api.V5.Data.Organization;
 using Resto.Front.Api.V5.Data.Payments;
 using Resto.Front.Api.V5.Data.Security;
 using Resto.Front.Api.V5.Exceptions;
-using Resto.Front.Api.V5.Extensions;
 using Resto.Front.Api.V5.UI;
 
 using Settings = Resto.Front.Api.LorraNo.Properties.Settings;

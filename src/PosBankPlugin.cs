@@ -12,7 +12,6 @@ using Resto.Front.Api.LorraNo.Properties;
 
 using Resto.Front.Api.V5;
 using Resto.Front.Api.V5.Attributes;
-using Resto.Front.Api.V5.Attributes.JetBrains;
 using Resto.Front.Api.V5.Exceptions;
 
 namespace Resto.Front.Api.EvreLixBankPlugin {

@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using Resto.Front.Api.EvreLixBankPlugin;
+using Resto.Front.Api.LorraNo;
+using Resto.Front.Api.V5;
+using Resto.Front.Api.V5.Exceptions;
+using Xunit;
+
+namespace EvreLixBankPlugin.Tests {
+    // The processor as the host calls it once it has registered it, against the stand-in terminal on COM1.
+    public class PaymentTests {
+        private readonly EvreLixBankPaymentProcessorDeposit processor = new EvreLixBankPaymentProcessorDeposit();
+
+        public PaymentTests() {
+            TestHost.Isolate();
+        }
+
+        private PaymentDataContext Pay(decimal sum, Guid orderId) {
+            var context = new PaymentDataContext();
+            processor.Pay(sum, orderId, Guid.Empty, Guid.NewGuid(), null, null, null, null, context, null);
+            return context;
+        }
+
+        private void Return(PaymentDataContext context, bool emergency) {
+            if (emergency)
+                processor.EmergencyCancelPayment(10m, null, Guid.Empty, Guid.NewGuid(), null, null, null, null, context, null);
+            else
+                processor.ReturnPayment(10m, null, Guid.Empty, Guid.NewGuid(), null, null, null, null, context, null);
+        }
+
+        [Fact]
+        public void PayKeepsRollbackDataAndJournalsTheOrder() {
+            var orderId = Guid.NewGuid();
+            var payData = Pay(12.34m, orderId).GetRollbackData<PayData>();
+
+            Assert.Matches("^[0-9]{12}$", payData.rrn);
+            Assert.NotEmpty(payData.ca);
+            var status = Journal.GetLastStatus();
+            Assert.Equal(orderId.ToString(), status.OrderID);
+            Assert.Equal(payData.rrn, status.RRN);
+        }
+
+        [Fact]
+        public void PayingTheSameOrderAgainCancelsTheFirstPayment() {
+            var orderId = Guid.NewGuid();
+            var first = Pay(10m, orderId);
+            var second = Pay(10m, orderId);
+
+            Assert.Equal("Transaction not found or already reversed", Assert.Throws<PaymentActionFailedException>(() => Return(first, false)).Message);
+            Return(second, false);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ReturnAndEmergencyCancelReverseThePaymentOnce(bool emergency) {
+            var context = Pay(10m, Guid.NewGuid());
+
+            Return(context, emergency);
+
+            Assert.Equal("", Journal.GetLastStatus().OrderID);
+            Assert.Equal("Transaction not found or already reversed", Assert.Throws<PaymentActionFailedException>(() => Return(context, emergency)).Message);
+        }
+
+        [Fact]
+        public void FailedPaymentsEndInTheirErrorTextsAndClosePort() {
+            Assert.Equal("Declined", Assert.Throws<PaymentActionFailedException>(() => Pay(0m, Guid.NewGuid())).Message);
+            // With no journal entry nothing is reversed first, so the sum's overflow is the failure that is reported.
+            File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/iiko/Resto.Front.Api.EvreLixBank.TransactionStatus.xml");
+            Assert.StartsWith("Нет связи с сервером.\r\n", Assert.Throws<PaymentActionFailedException>(() => Pay(decimal.MaxValue, Guid.NewGuid())).Message);
+            string rrn, ca;
+            Assert.Equal(-1, EvreLixBankMethods.Pay(100, out rrn, out ca));
+        }
+
+        [Fact]
+        public void PaymentWithTheTerminalOnAnotherPortIsTriedThreeTimes() {
+            Environment.SetEnvironmentVariable("PAYCEB_PORT", "COM7");
+            try {
+                var log = TestHost.Log(() =>
+                    Assert.Equal("No answer from the terminal", Assert.Throws<PaymentActionFailedException>(() => Pay(10m, Guid.NewGuid())).Message));
+                Assert.Equal(3, log.Split(new[] { "Pay for sum" }, StringSplitOptions.None).Length - 1);
+            } finally {
+                Environment.SetEnvironmentVariable("PAYCEB_PORT", null);
+            }
+        }
+
+        [Fact]
+        public void TerminalRefundReachesTheLibrary() {
+            string rrn, ca, rrnOut, caOut;
+            EvreLixBankMethods.SetParams("C:", 2, 0, 120);
+            Assert.Equal(0, EvreLixBankMethods.Open("COM1"));
+            try {
+                Assert.Equal(0, EvreLixBankMethods.Pay(500, out rrn, out ca));
+                Assert.Equal(0, EvreLixBankMethods.Return(500, rrn, ca, out rrnOut, out caOut));
+                Assert.Equal(rrn, rrnOut);
+                Assert.NotEqual(0, EvreLixBankMethods.Return(500, rrn, ca, out rrnOut, out caOut));
+                Assert.Equal("", rrnOut);
+            } finally {
+                EvreLixBankMethods.Close();
+            }
+        }
+    }
+}
