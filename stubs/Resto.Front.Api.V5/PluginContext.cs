@@ -8,14 +8,11 @@ using Resto.Front.Api.V5.Exceptions;
 
 namespace Resto.Front.Api {
     public static class PluginContext {
+        // The host's own folder under ApplicationData exists while the host runs.
+        internal static readonly string HostFolder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko")).FullName;
         public static readonly Logger Log = new Logger();
         public static readonly IOperationService Operations = new OperationService();
         public static readonly IntegrationService Integration = new IntegrationService();
-
-        // The host's own folder under ApplicationData exists while the host runs.
-        static PluginContext() {
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko"));
-        }
 
         public static void Shutdown(string reason) {
             Log.Info("Plugin shutdown: " + reason);
@@ -32,7 +29,7 @@ namespace Resto.Front.Api {
 
     public sealed class IntegrationService {
         public string GetDataStorageDirectoryPath() {
-            return Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "iiko", "PluginData")).FullName;
+            return Directory.CreateDirectory(Path.Combine(PluginContext.HostFolder, "PluginData")).FullName;
         }
     }
 
