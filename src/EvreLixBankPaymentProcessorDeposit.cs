@@ -53,10 +53,11 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
 
             TransactionStatus t = null;
             t = Journal.GetLastStatus();
+            string rrn = null;
             // A failed cancellation here throws, so no new payment is taken while the earlier one
             // for this order may still stand.
             if (t != null) { 
-                if (t.OrderID == orderId.ToString()) {
+                if (orderId != null && t.OrderID == orderId.ToString()) {
                     PluginContext.Log.InfoFormat("Cancelling transaction!");
                     try {
                         // Passing an RRN makes Return skip opening and closing the port, because
@@ -68,6 +69,7 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
                         Journal.SetStatus("", t.RRN + "1");
                     } catch (Exception er) {
                         PluginContext.Log.InfoFormat(er.ToString());
+                        ClosePort();
                         throw new PaymentActionFailedException(er.Message);
                     }
                 }
@@ -79,7 +81,7 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
                 // falls through and reports the library's error text.
                 for (int iter = 0; iter < 3; iter++) {
                     PluginContext.Log.InfoFormat("Pay for sum {0}", sum);
-                    string rrn; string ca;
+                    string ca;
                     // The amount goes to the library in minor units, and the cast truncates. For
                     // example, 12.345 becomes 1234. A sum above int.MaxValue / 100 throws
                     // OverflowException, which is handled by the generic catch below.
@@ -123,10 +125,9 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
             } catch (PaymentActionFailedException) {
                 throw;
             } catch (Exception ex) {
-                if (t != null) { 
-                    if (t.OrderID != orderId.ToString()) {
-                        Return(null, sum, t.RRN + "1");
-                    }
+                // A payment that the terminal approved before the failure is reversed.
+                if (!String.IsNullOrEmpty(rrn)) {
+                    Return(null, sum, rrn);
                 }
                 PluginContext.Log.Error(ex.ToString());
                 // The cashier sees this as a loss of connection, followed by the underlying
@@ -164,6 +165,8 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
                     PluginContext.Log.Info(strErr);
                     throw new PaymentActionFailedException(strErr);
                 }
+            } catch (PaymentActionFailedException) {
+                throw;
             } catch (Exception ex) {
                 PluginContext.Log.Error(ex.ToString());                
             }

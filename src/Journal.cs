@@ -11,14 +11,17 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
     public static class Journal {
 
         /// <summary>
-        /// Overwrites the file. I/O errors, such as a missing iiko folder, propagate to the caller.
+        /// Overwrites the file. Errors, such as a missing iiko folder, are logged, not thrown, so a
+        /// payment or return that the terminal has made stands.
         /// </summary>
         public static void SetStatus(string OrderID, string RRN) {
 
-            using (var sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/iiko/Resto.Front.Api.EvreLixBank.TransactionStatus.xml")) {
-                XmlSerializer xml = new XmlSerializer(typeof(TransactionStatus));
-                xml.Serialize(sw, new TransactionStatus() { OrderID = OrderID, RRN = RRN });
-            }
+            try {
+                using (var sw = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/iiko/Resto.Front.Api.EvreLixBank.TransactionStatus.xml")) {
+                    XmlSerializer xml = new XmlSerializer(typeof(TransactionStatus));
+                    xml.Serialize(sw, new TransactionStatus() { OrderID = OrderID, RRN = RRN });
+                }
+            } catch (Exception er) { PluginContext.Log.Error(er.ToString()); }
         }
 
         /// <summary>

@@ -18,9 +18,12 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
     [PluginLicenseModuleId(21018008)]
     public class EvreLixBankPlugin : IFrontPlugin, IDisposable {
         private readonly Stack<IDisposable> subscriptions = new Stack<IDisposable>();
+        // Set only when this plug-in started the UI dispatcher, so only then does Dispose shut it down.
+        private static bool ownsUiDispatcher;
         public void Dispose() {
 
-            ShutdownUiDispatcher();
+            if (ownsUiDispatcher)
+                ShutdownUiDispatcher();
 
             while (subscriptions.Count > 0)
                 subscriptions.Pop().Dispose();
@@ -67,6 +70,7 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
                 uiThread.SetApartmentState(ApartmentState.STA);
                 uiThread.Start();
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
         private static void ShutdownUiDispatcher() {
@@ -102,46 +106,65 @@ namespace Resto.Front.Api.LorraNo {
         public static int Pay(int sum, out string rrn, out string ca) {
             IntPtr ptrForRRN = Marshal.AllocHGlobal(100);
             IntPtr ptrForCA = Marshal.AllocHGlobal(100);
-            var res = Pay(sum, ptrForRRN, ptrForCA);
-            if (res == 0) {
-                rrn = Marshal.PtrToStringAnsi(ptrForRRN);
-                ca = Marshal.PtrToStringAnsi(ptrForCA);
-                return res;
-            } else {
-                rrn = ""; ca = "";
-                return res;
+            try {
+                var res = Pay(sum, ptrForRRN, ptrForCA);
+                if (res == 0) {
+                    rrn = Marshal.PtrToStringAnsi(ptrForRRN);
+                    ca = Marshal.PtrToStringAnsi(ptrForCA);
+                    return res;
+                } else {
+                    rrn = ""; ca = "";
+                    return res;
+                }
+            } finally {
+                Marshal.FreeHGlobal(ptrForRRN);
+                Marshal.FreeHGlobal(ptrForCA);
             }
         }
         public static string ErrStr(int errcode) {
             var ptrErrStr = Marshal.AllocHGlobal(100);
-            ErrStr(errcode, ptrErrStr);
-            return Marshal.PtrToStringAnsi(ptrErrStr);
+            try {
+                ErrStr(errcode, ptrErrStr);
+                return Marshal.PtrToStringAnsi(ptrErrStr);
+            } finally {
+                Marshal.FreeHGlobal(ptrErrStr);
+            }
         }
         public static int Return(int sum, string rrn_in, string ca_in, out string rrn_out, out string ca_out) {
             var ptrForRRN = Marshal.StringToHGlobalAnsi(rrn_in);
             var ptrForCA = Marshal.StringToHGlobalAnsi(ca_in);
-            var res = Return(sum, ptrForRRN, ptrForCA);
-            if (res == 0) {
-                rrn_out = Marshal.PtrToStringAnsi(ptrForRRN);
-                ca_out = Marshal.PtrToStringAnsi(ptrForCA);
-                return res;
-            } else {
-                rrn_out = ""; ca_out = "";
-                return res;
+            try {
+                var res = Return(sum, ptrForRRN, ptrForCA);
+                if (res == 0) {
+                    rrn_out = Marshal.PtrToStringAnsi(ptrForRRN);
+                    ca_out = Marshal.PtrToStringAnsi(ptrForCA);
+                    return res;
+                } else {
+                    rrn_out = ""; ca_out = "";
+                    return res;
+                }
+            } finally {
+                Marshal.FreeHGlobal(ptrForRRN);
+                Marshal.FreeHGlobal(ptrForCA);
             }
         }
 
         public static int Cancel (int sum, string rrn_in, string ca_in, out string rrn_out, out string ca_out) {
             var ptrForRRN = Marshal.StringToHGlobalAnsi(rrn_in);
             var ptrForCA = Marshal.StringToHGlobalAnsi(ca_in);
-            var res = Cancel(sum, ptrForRRN, ptrForCA);
-            if (res == 0) {
-                rrn_out = Marshal.PtrToStringAnsi(ptrForRRN);
-                ca_out = Marshal.PtrToStringAnsi(ptrForCA);
-                return res;
-            } else {
-                rrn_out = ""; ca_out = "";
-                return res;
+            try {
+                var res = Cancel(sum, ptrForRRN, ptrForCA);
+                if (res == 0) {
+                    rrn_out = Marshal.PtrToStringAnsi(ptrForRRN);
+                    ca_out = Marshal.PtrToStringAnsi(ptrForCA);
+                    return res;
+                } else {
+                    rrn_out = ""; ca_out = "";
+                    return res;
+                }
+            } finally {
+                Marshal.FreeHGlobal(ptrForRRN);
+                Marshal.FreeHGlobal(ptrForCA);
             }
         }
 

@@ -15,7 +15,7 @@ namespace EvreLixBankPlugin.Tests {
             TestHost.Isolate();
         }
 
-        private PaymentDataContext Pay(decimal sum, Guid orderId) {
+        private PaymentDataContext Pay(decimal sum, Guid? orderId) {
             var context = new PaymentDataContext();
             processor.Pay(sum, orderId, Guid.Empty, Guid.NewGuid(), null, null, null, null, context, null);
             return context;
@@ -48,6 +48,11 @@ namespace EvreLixBankPlugin.Tests {
 
             Assert.Equal("Transaction not found or already reversed", Assert.Throws<PaymentActionFailedException>(() => Return(first, false)).Message);
             Return(second, false);
+
+            // Payments with no order cancel nothing, not even after a return.
+            var noOrder = Pay(10m, null);
+            Pay(10m, null);
+            Return(noOrder, false);
         }
 
         [Theory]
@@ -65,22 +70,40 @@ namespace EvreLixBankPlugin.Tests {
         [Fact]
         public void FailedPaymentsEndInTheirErrorTextsAndClosePort() {
             Assert.Equal("Declined", Assert.Throws<PaymentActionFailedException>(() => Pay(0m, Guid.NewGuid())).Message);
-            // With no journal entry nothing is reversed first, so the sum's overflow is the failure that is reported.
-            File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/iiko/Resto.Front.Api.EvreLixBank.TransactionStatus.xml");
+            // A failure before the terminal approves reverses nothing; one after it reverses this payment, not another order's.
+            var other = Pay(10m, Guid.NewGuid());
             Assert.StartsWith("Нет связи с сервером.\r\n", Assert.Throws<PaymentActionFailedException>(() => Pay(decimal.MaxValue, Guid.NewGuid())).Message);
+            Assert.StartsWith("Нет связи с сервером.\r\n", Assert.Throws<PaymentActionFailedException>(() =>
+                processor.Pay(10m, Guid.NewGuid(), Guid.Empty, Guid.NewGuid(), null, null, null, null, null, null)).Message);
+            Assert.Equal("", Journal.GetLastStatus().OrderID);
+            Return(other, false);
             string rrn, ca;
             Assert.Equal(-1, EvreLixBankMethods.Pay(100, out rrn, out ca));
         }
 
         [Fact]
-        public void PaymentWithTheTerminalOnAnotherPortIsTriedThreeTimes() {
+        public void PaymentWithTheTerminalOnAnotherPortFailsAtOnce() {
             Environment.SetEnvironmentVariable("PAYCEB_PORT", "COM7");
             try {
                 var log = TestHost.Log(() =>
-                    Assert.Equal("No answer from the terminal", Assert.Throws<PaymentActionFailedException>(() => Pay(10m, Guid.NewGuid())).Message));
-                Assert.Equal(3, log.Split(new[] { "Pay for sum" }, StringSplitOptions.None).Length - 1);
+                    Assert.Equal("The terminal is not on this port", Assert.Throws<PaymentActionFailedException>(() => Pay(10m, Guid.NewGuid())).Message));
+                Assert.DoesNotContain("Pay for sum", log);
             } finally {
                 Environment.SetEnvironmentVariable("PAYCEB_PORT", null);
+            }
+        }
+
+        [Fact]
+        public void PaymentAndReturnStandWhenTheJournalCannotBeWritten() {
+            var journal = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/iiko/Resto.Front.Api.EvreLixBank.TransactionStatus.xml";
+            File.Delete(journal);
+            Directory.CreateDirectory(journal);
+            try {
+                var context = Pay(10m, Guid.NewGuid());
+                Return(context, false);
+                Assert.Equal("Transaction not found or already reversed", Assert.Throws<PaymentActionFailedException>(() => Return(context, false)).Message);
+            } finally {
+                Directory.Delete(journal);
             }
         }
 

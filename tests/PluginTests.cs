@@ -10,11 +10,14 @@ namespace EvreLixBankPlugin.Tests {
 
         [Fact]
         public void StartEndsInTheLicenceWarningAndShutdown() {
-            var log = TestHost.Log(() => new Resto.Front.Api.EvreLixBankPlugin.EvreLixBankPlugin());
+            Resto.Front.Api.EvreLixBankPlugin.EvreLixBankPlugin plugin = null;
+            var log = TestHost.Log(() => plugin = new Resto.Front.Api.EvreLixBankPlugin.EvreLixBankPlugin());
 
             Assert.Contains("WARN  No licence", log);
             Assert.EndsWith("Plugin shutdown: Not inited", log.TrimEnd());
             Assert.DoesNotContain("Params:", log);
+            // Unloading after the failed start leaves the UI dispatcher, which the plug-in never started, alone.
+            plugin.Dispose();
         }
 
         [Fact]
