@@ -51,22 +51,21 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
         public void Pay(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pos, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context, IProgressBar progressBar) {
             OpenPort();
 
-            TransactionStatus t = null;
-            t = Journal.GetLastStatus();
+            TransactionStatus lastStatus = Journal.GetLastStatus();
             string rrn = null;
             // A failed cancellation here throws, so no new payment is taken while the earlier one
             // for this order may still stand.
-            if (t != null) { 
-                if (orderId != null && t.OrderID == orderId.ToString()) {
+            if (lastStatus != null) { 
+                if (orderId != null && lastStatus.OrderID == orderId.ToString()) {
                     PluginContext.Log.InfoFormat("Cancelling transaction!");
                     try {
                         // Passing an RRN makes Return skip opening and closing the port, because
                         // Pay already holds it open.
-                        Return(null, sum, t.RRN);
+                        Return(null, sum, lastStatus.RRN);
                         PluginContext.Log.Info("Success");
                         // Clearing the order id in the journal keeps a later Pay for this order
                         // from cancelling the same transaction again.
-                        Journal.SetStatus("", t.RRN + "1");
+                        Journal.SetStatus("", lastStatus.RRN + "1");
                     } catch (Exception er) {
                         PluginContext.Log.InfoFormat(er.ToString());
                         ClosePort();
@@ -97,19 +96,19 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
                         rollbackData.rrn = rrn;
                         rollbackData.ca = ca;
 
-                        int cnumr = 0;
-                        string ss = "";
+                        int digit = 0;
+                        string rrnDigits = "";
                         // Only the digit characters of the returned rrn are kept for the journal.
                         // For example, "12 34-5" becomes "12345".
                         for (int i = 0; i < rrn.Length; i++) {
-                            if (Int32.TryParse(rrn[i].ToString(), out cnumr)) {
-                                ss += (rrn[i].ToString());
+                            if (Int32.TryParse(rrn[i].ToString(), out digit)) {
+                                rrnDigits += (rrn[i].ToString());
                             }
                         }
                             context.SetRollbackData(rollbackData);
                             // Recording the order id is what makes a repeated Pay for this order
                             // cancel this payment first.
-                            Journal.SetStatus(orderId.ToString(), ss);
+                            Journal.SetStatus(orderId.ToString(), rrnDigits);
                             PluginContext.Log.Info("Success");
 
                         break;
@@ -208,16 +207,16 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
                 PluginContext.Log.InfoFormat("Result: {0} rrn:{1}, ca:{2}", res, rrn, ca);
                 if (res == 0) { 
                     PluginContext.Log.Info("Success");
-                    int cnumr = 0;
-                    string ss = "";
+                    int digit = 0;
+                    string rrnDigits = "";
                     for (int i = 0; i < rrn.Length; i++) {
-                        if (Int32.TryParse(rrn[i].ToString(), out cnumr)) {
-                            ss += (rrn[i].ToString());
+                        if (Int32.TryParse(rrn[i].ToString(), out digit)) {
+                            rrnDigits += (rrn[i].ToString());
                         }
                     }
                     // The journal keeps no order id after a successful cancel, so the next Pay
                     // does not reverse anything.
-                    Journal.SetStatus("", ss);
+                    Journal.SetStatus("", rrnDigits);
                 } else {
                     var strErr = EvreLixBankMethods.ErrStr(res);
                     PluginContext.Log.InfoFormat("Error string: {0}", strErr);
