@@ -33,8 +33,7 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
                 if (File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/iiko/Resto.Front.Api.EvreLixBank.TransactionStatus.xml")) {
                     using (var sr = new StreamReader(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/iiko/Resto.Front.Api.EvreLixBank.TransactionStatus.xml")) {
                         XmlSerializer xml = new XmlSerializer(typeof(TransactionStatus));
-                        TransactionStatus status = xml.Deserialize(sr) as TransactionStatus;
-                        return status;
+                        return xml.Deserialize(sr) as TransactionStatus;
                     }
                 } else 
                     return null;
