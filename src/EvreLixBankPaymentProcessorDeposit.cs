@@ -57,7 +57,7 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
             // for this order may still stand.
             if (lastStatus != null) { 
                 if (orderId != null && lastStatus.OrderID == orderId.ToString()) {
-                    PluginContext.Log.InfoFormat("Cancelling transaction!");
+                    PluginContext.Log.Info("Cancelling transaction!");
                     try {
                         // Passing an RRN makes Return skip opening and closing the port, because
                         // Pay already holds it open.
@@ -67,7 +67,7 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
                         // from cancelling the same transaction again.
                         Journal.SetStatus("", lastStatus.RRN + "1");
                     } catch (Exception er) {
-                        PluginContext.Log.InfoFormat(er.ToString());
+                        PluginContext.Log.Info(er.ToString());
                         ClosePort();
                         throw new PaymentActionFailedException(er.Message);
                     }
@@ -134,7 +134,7 @@ namespace Resto.Front.Api.EvreLixBankPlugin {
                 throw new PaymentActionFailedException("Нет связи с сервером.\r\n" + ex.Message);
             } finally {
                 
-                PluginContext.Log.InfoFormat("Payment completed");
+                PluginContext.Log.Info("Payment completed");
                 ClosePort();
                 PluginContext.Log.Info("Port closed");
             }
